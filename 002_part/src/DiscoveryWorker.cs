@@ -1,0 +1,6 @@
+class DiscoveryWorker {
+    static void Main() {
+        // Nothing is caught here, so a RunWorker exception ends the process.
+        GameDiscovery.RunWorker();
+    }
+}
